@@ -1,0 +1,9 @@
+namespace Pelnemex.Data.Helpers
+{
+    public enum ScaleMode
+    {
+        Default,
+        Fill,
+        Fit
+    }
+}

@@ -1,0 +1,7 @@
+namespace Pelnemex.Data.Helpers.Web
+{
+    public interface IWebClientFactory
+    {
+        IWebClient Create();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pelnemex.Data
+{
+    public enum PelnemexConnectionStatus
+    {
+        Connected,
+        Disconnected
+    }
+}
