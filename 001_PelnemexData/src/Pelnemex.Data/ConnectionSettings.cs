@@ -2,7 +2,7 @@ namespace Pelnemex.Data
 {
     public enum WwwopacType
     {
-        Ashx,
+        WebApi,
         Cgi
     }
 
