@@ -225,7 +225,7 @@ namespace Pelnemex.Data
 			XmlNode recordNode = RecordListElement.SelectSingleNode( RecordElementName + "[@" + PrirefAttributeName + "='" + priref + "']" );
 			if( recordNode != null )
 			{
-				var record = new PelnemexRecord( connection, database, recordNode.InnerXml );
+				var record = new PelnemexRecord( connection, database, recordNode.OuterXml );
 				record.Updated += ( s, e ) =>
 				                      {
 				                      	recordNode.InnerXml = record.RecordNode.InnerXml;
@@ -315,7 +315,7 @@ namespace Pelnemex.Data
                 {
                     searchStatement = searchStatement.Replace("%26", "&");
                 }
-                string url = $"database={database}&search={HttpUtility.UrlEncode(searchStatement, connection.UrlEncoding)}{SortStatement}&limit={limit}&startFrom={startFrom}{facetOption}&xmltype={xmlType.ToString().ToLowerInvariant()}{(highlight ? "&highlight=1" : string.Empty)}";
+                string url = $"database={database}&search={HttpUtility.UrlEncode(searchStatement, connection.UrlEncoding)}{(string.IsNullOrEmpty(SortStatement) ? string.Empty : " " + SortStatement)}&limit={limit}&startFrom={startFrom}{facetOption}&xmltype={xmlType.ToString().ToLowerInvariant()}{(highlight ? "&highlight=1" : string.Empty)}";
                 if (!string.IsNullOrWhiteSpace(language))
                 {
                     url = url + "&language='" + language + "'";
@@ -427,7 +427,7 @@ namespace Pelnemex.Data
                 return true;
             }
 
-            index = 1;
+            index = 0;
             return false;
         }
 

@@ -323,7 +323,7 @@ namespace Pelnemex.Data
 
         protected XmlElement AddRepeats(string fieldName, int occ, string language = "")
         {
-            if (IsPrirefField(fieldName))
+            if (IsPrirefField(fieldName) && !string.IsNullOrEmpty(language))
             {
                 throw new PelnemexDataException("Priref field is not multilingual");
             }

@@ -62,7 +62,7 @@ namespace Pelnemex.Data
 
             if (!string.IsNullOrEmpty(this.domain))
             {
-                options += "&domain=" + HttpUtility.UrlEncode(this.domain, this.connection.UrlEncoding);
+                options += "&scandom=" + HttpUtility.UrlEncode(this.domain, this.connection.UrlEncoding);
             }
 
             InnerXml = this.connection.SendRequest(options).OuterXml;
