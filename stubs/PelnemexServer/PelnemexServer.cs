@@ -148,6 +148,7 @@ namespace Pelnemex.StandIn
             }
 
             var database = Get(p, "database");
+            XElement answer;
             switch (command)
             {
                 case "startsession":
@@ -224,10 +225,58 @@ namespace Pelnemex.StandIn
                     var wanted = Get(p, "fields") ?? "*";
                     var fields = Records(database).Values.SelectMany(r => r.Elements()).Select(e => e.Name.LocalName).Distinct()
                         .Where(name => wanted == "*" || wanted.Split(',').Contains(name, StringComparer.OrdinalIgnoreCase)).OrderBy(name => name).ToList();
-                    var answer = Answer(new XElement[0], fields.Count);
+                    answer = Answer(new XElement[0], fields.Count);
                     answer.Element("recordList").AddAfterSelf(new XElement("fieldtable", Page(fields, p).Select(name => new XElement("field",
                         new XElement("sourcefield", name), new XElement("fieldname", name), new XElement("type", "field")))));
                     return answer;
+                case "scan":
+                    var field = Get(p, "scandom") ?? Get(p, "scan");
+                    var scanned = Keys(database, field).Where(key => string.Compare(key, Get(p, "scanval") ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                    var page = Page(scanned, p);
+                    answer = KeyAnswer(database, field, page);
+                    if (Number(p, "startfrom", 1) - 1 + page.Count < scanned.Count)
+                    {
+                        answer.Element("diagnostic").Add(new XElement("forward", 1));
+                    }
+
+                    if (Number(p, "startfrom", 1) > 1)
+                    {
+                        answer.Element("diagnostic").Add(new XElement("backward", 1));
+                    }
+
+                    return answer;
+                case "autocomplete":
+                    field = Get(p, "autocomplete");
+                    return KeyAnswer(database, field, Page(Keys(database, field).Where(key => key.StartsWith(Get(p, "value") ?? string.Empty, StringComparison.OrdinalIgnoreCase)).ToList(), p));
+                case "insertpointerfile":
+                case "updatepointerfile":
+                    return Answer(new[] { StorePointerFile(Posted(body), command == "insertpointerfile") }, 1);
+                case "writepointerfile":
+                    var files = XDocument.Parse(Get(p, "writepointerfile")).Descendants("record").ToList()
+                        .Select(file => StorePointerFile(file, !pointerFiles.ContainsKey(PointerFileNumber(file)))).ToList();
+                    return Answer(files, files.Count);
+                case "getpointerfile":
+                case "deletepointerfile":
+                    var number = Number(p, "number", 0);
+                    if (!pointerFiles.TryGetValue(number, out var pointerFile))
+                    {
+                        throw new ArgumentException("No pointer file " + number);
+                    }
+
+                    if (command == "deletepointerfile")
+                    {
+                        pointerFiles.Remove(number);
+                    }
+
+                    return Answer(new[] { new XElement(pointerFile) }, 1);
+                case "listpointerfiles":
+                case "searchpointerfiles":
+                    var owners = (Get(p, "users") ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries);
+                    var statement = new Statement(Get(p, "statement"));
+                    statement.Sort.AddRange(Statement.ParseSort(Get(p, "sort") + " " + Get(p, "sequence")));
+                    var listed = statement.Order(pointerFiles.Where(f => statement.Matches(f.Key, f.Value)
+                        && (owners.Length == 0 || owners.Contains("*") || owners.Contains((string)f.Value.Element("owner"), StringComparer.OrdinalIgnoreCase)))).ToList();
+                    return Answer(Page(listed, p).Select(f => new XElement(f.Value)), listed.Count);
                 default:
                     throw new ArgumentException("Unknown command: " + command);
             }
@@ -330,6 +379,45 @@ namespace Pelnemex.StandIn
             var records = Records(database);
             var hits = session.LastHits.Where(records.ContainsKey).ToList();
             return Answer(Page(hits, p).Select(priref => Render(session, database, priref, records[priref], null)), hits.Count);
+        }
+
+        private List<string> Keys(string database, string field)
+        {
+            return Records(database).SelectMany(r => Statement.Values(r.Key, r.Value, field)).Where(v => v.Length > 0).Distinct()
+                .OrderBy(v => v, StringComparer.OrdinalIgnoreCase).ThenBy(v => v, StringComparer.Ordinal).ToList();
+        }
+
+        private XElement KeyAnswer(string database, string field, List<string> keys)
+        {
+            return Answer(keys.Select(key =>
+            {
+                var thesaurus = Records(database).Where(r => Statement.Values(r.Key, r.Value, field).Contains(key)).Select(r => r.Value).ToList();
+                return new XElement("record", new XElement("TE", key),
+                    thesaurus.SelectMany(r => r.Elements("NT")).Select(e => e.Value).Distinct().Select(narrower => new XElement("NT", new XElement("TE", narrower))),
+                    thesaurus.SelectMany(r => r.Elements("BT")).Take(1).Select(e => new XElement("BT", e.Value)));
+            }), keys.Count);
+        }
+
+        private XElement StorePointerFile(XElement posted, bool insert)
+        {
+            var number = PointerFileNumber(posted);
+            if (insert && number <= 0)
+            {
+                number = pointerFiles.Count == 0 ? 1 : pointerFiles.Keys.Max() + 1;
+            }
+            else if (!insert && !pointerFiles.ContainsKey(number))
+            {
+                throw new ArgumentException("No pointer file " + number);
+            }
+
+            var stored = new XElement("record", new XElement("number", number), posted.Elements().Where(e => e.Name != "number" && e.Value.Length > 0));
+            pointerFiles[number] = stored;
+            return new XElement(stored);
+        }
+
+        private static int PointerFileNumber(XElement pointerFile)
+        {
+            return int.TryParse((string)pointerFile.Element("number"), out var number) ? number : 0;
         }
 
         private void CheckUser(string user, string password)
