@@ -20,11 +20,6 @@ namespace Pelnemex.Data.Tests
             this.server = server;
         }
 
-        private static string[] Texts(XmlNode answer, string xpath)
-        {
-            return answer.SelectNodes(xpath).Cast<XmlNode>().Select(n => n.InnerText).ToArray();
-        }
-
         [Fact]
         public void RecordSetPagesSortsAndCounts()
         {

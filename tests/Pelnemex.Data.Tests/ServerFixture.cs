@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml;
@@ -54,6 +55,11 @@ namespace Pelnemex.Data.Tests
         public static string Message(XmlDocument answer)
         {
             return answer.SelectSingleNode("//error/message")?.InnerText ?? string.Empty;
+        }
+
+        public static string[] Texts(XmlNode answer, string xpath)
+        {
+            return answer.SelectNodes(xpath).Cast<XmlNode>().Select(n => n.InnerText).ToArray();
         }
 
         public void Dispose()
