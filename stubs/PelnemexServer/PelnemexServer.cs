@@ -165,7 +165,6 @@ namespace Pelnemex.StandIn
                     }
 
                     CheckUser(user, password);
-                    session.User = user;
                     return Answer(new[] { new XElement("record", new XElement("username", user)) }, 1);
                 case "validateaccess":
                     CheckUser(Get(p, "email"), Get(p, "password") ?? string.Empty);
@@ -290,7 +289,7 @@ namespace Pelnemex.StandIn
             {
                 priref = records.Count == 0 ? 1 : records.Keys.Max() + 1;
             }
-            else if (!insert)
+            else if (!insert || records.ContainsKey(priref))
             {
                 Existing(session, database, priref);
             }
@@ -509,8 +508,6 @@ namespace Pelnemex.StandIn
         private class Session
         {
             public string Id { get; } = Guid.NewGuid().ToString("N");
-
-            public string User { get; set; }
 
             public string LastDatabase { get; set; }
 

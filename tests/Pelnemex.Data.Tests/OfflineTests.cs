@@ -55,9 +55,9 @@ namespace Pelnemex.Data.Tests
             Assert.Equal(3, creators.Count);
             Assert.Equal(2, creators.IndexOf("Rembrandt"));
             Assert.Equal(3, creators.IndexOf("vermeer", true));
-            Assert.True(creators.Contains("Hals"));
+            var before = creators.Contains("Hals");
             Assert.True(creators.Remove("Hals"));
-            Assert.False(creators.Contains("Hals"));
+            Assert.Equal((true, false), (before, creators.Contains("Hals")));
             Assert.False(creators.Remove("Hals"));
             Assert.Equal(new[] { "", "Rembrandt", "Vermeer" }, creators.ToList());
         }

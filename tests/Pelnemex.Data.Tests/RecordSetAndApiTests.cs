@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using Pelnemex.Data.Api;
 using Pelnemex.Data.Exceptions;
@@ -130,14 +131,14 @@ namespace Pelnemex.Data.Tests
         }
 
         [Fact]
-        public void RawCalls()
+        public async Task RawCalls()
         {
             var connection = server.Connect();
             var priref = Insert(connection, "raw", ("title", "Raw"));
             Assert.Equal("1", connection.SendRequest("database=raw&search=all").SelectSingleNode("//hits").InnerText);
             Assert.Equal(new[] { "Raw" }, Texts(connection.SendRequestWithFormData("command=validate", "database=raw&field=title&value=raw"), "//title"));
-            Assert.Contains("<title>Raw</title>", connection.GetString(server.WebApi + "?database=raw&search=priref=" + priref).Result);
-            Assert.Contains("<hits>1</hits>", Encoding.UTF8.GetString(connection.GetBytes("database=raw&q=raw").Result));
+            Assert.Contains("<title>Raw</title>", await connection.GetString(server.WebApi + "?database=raw&search=priref=" + priref));
+            Assert.Contains("<hits>1</hits>", Encoding.UTF8.GetString(await connection.GetBytes("database=raw&q=raw")));
             connection.UpdateActivity($"<pelnemexXML><recordList><record priref=\"{priref}\"><title>Cooked</title></record></recordList></pelnemexXML>", "raw");
             Assert.Equal(new[] { "Cooked" }, Texts(connection.SendRequest("database=raw&search=all"), "//title"));
         }
