@@ -17,7 +17,7 @@ namespace Pelnemex.StandIn
         private readonly List<List<Func<int, XElement, bool>>> alternatives = new List<List<Func<int, XElement, bool>>>();
 
         /// <summary>The sort keys, field and whether it is descending, in order.</summary>
-        public List<(string Field, bool Descending)> Sort { get; private set; } = new List<(string, bool)>();
+        public List<(string Field, bool Descending)> Sort { get; } = new List<(string, bool)>();
 
         /// <summary>Parses the statement; an empty one matches every record.</summary>
         public Statement(string statement)
@@ -30,7 +30,7 @@ namespace Pelnemex.StandIn
                 var token = tokens[i].ToLowerInvariant();
                 if (token == "sort" && i > 0)
                 {
-                    Sort = ParseSort(string.Join(" ", tokens.Skip(i + 1)));
+                    Sort.AddRange(ParseSort(string.Join(" ", tokens.Skip(i + 1))));
                     break;
                 }
 
