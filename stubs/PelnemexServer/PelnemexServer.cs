@@ -409,7 +409,8 @@ namespace Pelnemex.StandIn
                 throw new ArgumentException("No pointer file " + number);
             }
 
-            var stored = new XElement("record", new XElement("number", number), posted.Elements().Where(e => e.Name != "number" && e.Value.Length > 0));
+            var stored = new XElement("record", new XElement("number", number), posted.Elements().Where(e => e.Name != "number" && e.Name != "hits" && e.Value.Length > 0));
+            stored.Add(new XElement("hits", stored.Elements("hit").Count()));
             pointerFiles[number] = stored;
             return new XElement(stored);
         }

@@ -75,6 +75,7 @@ namespace Pelnemex.Data.Tests
             var events = new List<string>();
             var file = new PelnemexPointerFile(connection, "objects") { Title = "Favourites", Owner = "pf-admin", Selection = "all" };
             file.HitList = new[] { 3, 1, 2 };
+            file.HitsCount = 9;
             file.Inserted += (s, e) => events.Add("inserted");
             file.Updated += (s, e) => events.Add("updated");
             file.Deleted += (s, e) => events.Add("deleted");
@@ -90,6 +91,7 @@ namespace Pelnemex.Data.Tests
             set.List("pf-admin");
             Assert.Equal((1, "Best"), (set.Hits, set[1].Title));
             Assert.Equal(new[] { 3, 1, 2 }, set[1].HitList);
+            Assert.Equal(3, set[1].HitsCount);
             Assert.Equal(2, set.GetCount("pf-admin,pf-guest"));
             set.Search("owner=pf-guest");
             Assert.Equal((1, other.Number), (set.Hits, set[1].Number));
