@@ -158,7 +158,7 @@ namespace Pelnemex.StandIn
                     var password = Get(p, "password") ?? string.Empty;
                     if (user == null && authorization != null)
                     {
-                        var basic = authorization.Substring(authorization.LastIndexOf("Basic ", StringComparison.OrdinalIgnoreCase) + 6).Trim().TrimEnd(',');
+                        var basic = authorization.Substring("Basic ".Length);
                         var parts = Encoding.UTF8.GetString(Convert.FromBase64String(basic)).Split(':');
                         user = parts[0];
                         password = parts.Length > 1 ? parts[1] : string.Empty;

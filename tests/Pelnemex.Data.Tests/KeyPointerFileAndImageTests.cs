@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -41,13 +42,18 @@ namespace Pelnemex.Data.Tests
             Assert.Equal((false, true), (keys.NextPagePossible, keys.PreviousPagePossible));
             keys.PreviousPage();
             Assert.Equal(new[] { "date", "elder" }, keys.Select(k => k.Term));
+            Assert.Equal("date", keys.First().Term);
             Assert.Equal(new[] { "date", "elder" }, keys.Select(k => k.Term));
+            keys.Scan("name", "kind", string.Empty);
+            Assert.Equal(new[] { "long", "short" }, keys.Select(k => k.Term));
 
             var domain = new PelnemexKeySet(connection, "keys");
             domain.Scan("name", "kind", string.Empty);
             Assert.Equal(new[] { "long", "short" }, domain.Select(k => k.Term));
             domain.AutoComplete("name", "CH");
             Assert.Equal(new[] { "cherry" }, domain.Select(k => k.Term));
+            domain.Scan("name", "f");
+            Assert.Equal(new[] { "fig" }, domain.Select(k => k.Term));
             Assert.Throws<PelnemexDataException>(() => domain.Scan("name", null));
 
             var api = new PelnemexApi(connection);
@@ -101,6 +107,15 @@ namespace Pelnemex.Data.Tests
             file.Delete();
             Assert.Equal(new[] { "inserted", "updated", "deleted" }, events);
             Assert.Throws<PelnemexDataException>(() => file.Update());
+
+            foreach (var (title, owner) in new[] { ("first", "pf-x"), ("other", "pf-y"), ("second", "pf-x") })
+            {
+                new PelnemexPointerFile(connection, "pf-pages") { Title = title, Owner = owner }.Insert();
+            }
+
+            var paged = new PelnemexPointerFileSet(connection, "pf-pages") { Limit = 1 };
+            paged.List("pf-x");
+            Assert.Equal((2, "second"), (paged.Hits, paged[2].Title));
         }
 
         [Fact]
@@ -143,8 +158,13 @@ namespace Pelnemex.Data.Tests
             var complete = later.WhenCompleteDo;
             later.WhenCompleteDo = (client, completed) => { result = completed.Result; complete(client, completed); };
             var lost = new ImageRequest(server.WebApi, "images", "gone.png");
-            new AsyncImageDownloader().GetImage(new IImageRequest[] { later, lost }, null);
-            Assert.True(SpinWait.SpinUntil(() => later.IsCompleted && lost.IsCompleted, 10000));
+            var unreachable = new ImageRequest("http://127.0.0.1:1/wwwopac.ashx", "images", "pot.png");
+            Exception error = null;
+            unreachable.WhenCompleteDo = (client, completed) => error = completed.Error;
+            var finished = new ManualResetEventSlim();
+            var completedFirst = false;
+            new AsyncImageDownloader().GetImage(new IImageRequest[] { later, lost, unreachable }, () => { completedFirst = later.IsCompleted && lost.IsCompleted && error != null; finished.Set(); });
+            Assert.True(finished.Wait(10000) && completedFirst);
             Assert.Equal((true, false), (later.Succeeded, lost.Succeeded));
             Assert.Equal(bytes, result);
         }

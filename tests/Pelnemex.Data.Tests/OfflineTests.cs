@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -87,6 +88,18 @@ namespace Pelnemex.Data.Tests
             var moment = new DateTime(2026, 3, 7, 14, 5, 9);
             Assert.Equal("2026-03-07", moment.IsoDate());
             Assert.Equal("14:05:09", PelnemexExtensions.IsoTime(moment));
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                Assert.Equal("2026-03-07", moment.IsoDate());
+                CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+                Assert.Equal("14:05:09", PelnemexExtensions.IsoTime(moment));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace Pelnemex.Data.Tests
             Assert.Equal(2, set.Page);
             var titles = set.Select(r => r["title"]).ToList();
             Assert.Equal(Enumerable.Range(1, 25).Select(i => $"Title {i:00}"), titles);
+            Assert.Equal("Title 01", set.First()["title"]);
             Assert.Equal(titles, set.Select(r => r["title"]).ToList());
 
             set.Sort = "title";
@@ -61,6 +62,7 @@ namespace Pelnemex.Data.Tests
             var query = new PelnemexRecordSet(connection, "paging");
             query.Query("title", includeFacets: new List<string> { "kind" });
             Assert.Equal((25, 10), (query.Hits, query.HitsOnDisplay));
+            Assert.Equal("Title 12", query[12]["title"]);
             Assert.Equal(new[] { "13", "12" }, Texts(query, "//facet[@name='kind']/term/@count"));
             Assert.Equal(new[] { "odd", "even" }, Texts(query, "//facet[@name='kind']/term"));
         }
@@ -98,6 +100,7 @@ namespace Pelnemex.Data.Tests
 
             Assert.Equal(new[] { "Alpha" }, Texts(api.RetrieveRecords("api", "kind", "x", "title descending", "2"), "//title"));
             Assert.Equal(new[] { "Alpha", "Gamma" }, Texts(api.GetRecordsByPrirefList(new[] { alpha.ToString(), gamma.ToString() }, "api"), "//title"));
+            Assert.Equal(new[] { "Alpha", "Gamma" }, Texts(api.SelectAll("api"), "//title"));
             var found = api.Search("api", "title=beta");
             Assert.Equal((1, beta), (found.Hits, found[1].Priref));
 

@@ -8,6 +8,8 @@ namespace Pelnemex.Data
 
 		private string searchStatement;
 
+		private string owner;
+
 		public PelnemexPointerFileSet( PelnemexConnection connection, string database )
 			: base( connection, database )
 		{
@@ -15,6 +17,7 @@ namespace Pelnemex.Data
 
 		public void List( string owner )
 		{
+			this.owner = owner;
 			InnerXml = connection.SendRequest( "command=listpointerfiles&database=" +
 				HttpUtility.HtmlEncode( database ) +
 				"&startfrom=" + startFrom +
@@ -34,11 +37,18 @@ namespace Pelnemex.Data
 		public void Search( string searchStatement )
 		{
 			this.searchStatement = searchStatement;
+			owner = null;
 			Search();
 		}
 
 		private void Search()
 		{
+			if( owner != null )
+			{
+				List( owner );
+				return;
+			}
+
 			InnerXml = connection.SendRequest( "command=searchpointerfiles&database=" +
 				HttpUtility.HtmlEncode( database ) +
 				"&startfrom=" + startFrom +

@@ -83,6 +83,7 @@ namespace Pelnemex.Data
             }
 
             this.SearchStatement = searchStatement;
+            queryOptions = null;
 			fieldsParameter = string.Empty;
 			Search();
 			index = 0;
@@ -118,6 +119,7 @@ namespace Pelnemex.Data
             }
 
             SearchStatement = searchStatement;
+            queryOptions = null;
 			Search();
 			index = 0;
 
@@ -136,7 +138,7 @@ namespace Pelnemex.Data
 
             var url = $"database={database}" +
                         $"&q={HttpUtility.UrlEncode(value, connection.UrlEncoding)}" +
-                        $"{SortStatement.Replace("sort ", "&sort=").Trim()}&limit={Limit}&startFrom={startFrom}&xmltype={XmlType.ToString().ToLowerInvariant()}{(Highlight ? "&highlight=1" : string.Empty)}";
+                        $"{SortStatement.Replace("sort ", "&sort=").Trim()}&limit={Limit}&xmltype={XmlType.ToString().ToLowerInvariant()}{(Highlight ? "&highlight=1" : string.Empty)}";
 
             if (!string.IsNullOrEmpty(language))
             {
@@ -179,7 +181,8 @@ namespace Pelnemex.Data
                 url = url + "&id=" + QSearchId;
             }
 
-            var doc = connection.SendRequest(url);
+            queryOptions = url;
+            var doc = connection.SendRequest(url + "&startFrom=" + startFrom);
 
             LoadXml(doc.OuterXml);
             fieldsParameter = string.Empty;
@@ -279,6 +282,12 @@ namespace Pelnemex.Data
 		#region Search
 		private void Search()
         {
+            if (queryOptions != null)
+            {
+                LoadXml(connection.SendRequest(queryOptions + "&startFrom=" + startFrom).OuterXml);
+                return;
+            }
+
             Search(database, SearchStatement, startFrom, Limit, XmlType, Highlight, fieldsParameter, IncludeFacets, SelectedFacets, Language);
         }
         #endregion
@@ -360,6 +369,7 @@ namespace Pelnemex.Data
 
 		public IEnumerator<PelnemexRecord> GetEnumerator()
         {
+            Reset();
             return this;
         }
 
@@ -380,6 +390,7 @@ namespace Pelnemex.Data
         private int index;
         private int currentItem = 1;
         private string fieldsParameter;
+        private string queryOptions;
 
         public int CurrentItem => currentItem;
 

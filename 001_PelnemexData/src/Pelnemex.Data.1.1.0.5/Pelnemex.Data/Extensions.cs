@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Pelnemex.Data
 {
@@ -14,7 +15,7 @@ namespace Pelnemex.Data
         /// <returns></returns>
         public static string IsoDate(this DateTime dateTime)
         {
-            return dateTime.ToString("yyyy-MM-dd");
+            return dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -24,7 +25,7 @@ namespace Pelnemex.Data
         /// <returns></returns>
         public static string IsoTime(DateTime dateTime)
         {
-            return dateTime.ToString("HH:mm:ss");
+            return dateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
         }
     }
 }

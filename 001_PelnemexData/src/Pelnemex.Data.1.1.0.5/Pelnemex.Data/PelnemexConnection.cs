@@ -171,7 +171,7 @@ namespace Pelnemex.Data
 
             var headerValue = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(combinedUsernamePassword));
 
-            httpRequest.Headers.Add("Authorization", headerValue);
+            httpRequest.Headers["Authorization"] = headerValue;
 
             var xmlDocument = this.Request(httpRequest);
 
@@ -210,6 +210,8 @@ namespace Pelnemex.Data
             var searchStatement = "?database=" + database + "&search=priref=" + joinedPrirefs + "&limit=0";
 
             var request = (HttpWebRequest) WebRequest.Create(this.BaseUrl + searchStatement);
+            request.UseDefaultCredentials = this.useDefaultCredentials;
+            request.CookieContainer = CookieContainer;
 
             this.ConnectionStatus = PelnemexConnectionStatus.Connected;
 

@@ -82,6 +82,7 @@ namespace Pelnemex.Data
 
             this.value = scanval;
             this.field = field;
+            this.domain = null;
             this.startFrom = 1;
 
             this.Scan();
@@ -105,6 +106,7 @@ namespace Pelnemex.Data
             this.field = field;
             this.domain = domain;
             this.value = scanval;
+            this.startFrom = 1;
 
             this.Scan();
         }
@@ -294,6 +296,7 @@ namespace Pelnemex.Data
 		/// </returns>
 		public IEnumerator<PelnemexKey> GetEnumerator()
         {
+            this.Reset();
             return this;
         }
 

@@ -16,10 +16,16 @@ namespace Pelnemex.Data.Helpers
 
         public override void GetImage(IEnumerable<IImageRequest> imageRequests, System.Action completedAction)
         {
+            var downloads = new List<Task>();
             Task.Factory.StartNew(() =>
                 Parallel.ForEach(imageRequests, imageRequest =>
-                    PrepareDownloadImage(imageRequest, imageRequest.Source).DownloadDataAsync(imageRequest.Source)
-                )).ContinueWith(task =>
+                {
+                    var webClient = PrepareDownloadImage(imageRequest, imageRequest.Source);
+                    var downloaded = new TaskCompletionSource<bool>();
+                    webClient.DownloadDataCompleted += (o, e) => downloaded.TrySetResult(true);
+                    webClient.DownloadDataAsync(imageRequest.Source);
+                    lock (downloads) downloads.Add(downloaded.Task);
+                })).ContinueWith(task => Task.WhenAll(downloads)).Unwrap().ContinueWith(task =>
                 {
                     if (completedAction != null) completedAction();
                 });

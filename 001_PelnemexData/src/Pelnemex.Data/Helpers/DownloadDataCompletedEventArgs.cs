@@ -13,6 +13,7 @@ namespace Pelnemex.Data.Helpers
         {
             ImageRequest = imageRequest;
             Result = result;
+            Error = error;
         }
 
         public byte[] Result { get; set; }
