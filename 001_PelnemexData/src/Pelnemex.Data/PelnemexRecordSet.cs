@@ -182,9 +182,7 @@ namespace Pelnemex.Data
             }
 
             queryOptions = url;
-            var doc = connection.SendRequest(url + "&startFrom=" + startFrom);
-
-            LoadXml(doc.OuterXml);
+            Search();
             fieldsParameter = string.Empty;
             index = 0;
             SearchCompleted?.Invoke(this, new EventArgs());
