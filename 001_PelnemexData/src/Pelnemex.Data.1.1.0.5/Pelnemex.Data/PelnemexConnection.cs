@@ -209,13 +209,9 @@ namespace Pelnemex.Data
         {
             var searchStatement = "?database=" + database + "&search=priref=" + joinedPrirefs + "&limit=0";
 
-            var request = (HttpWebRequest) WebRequest.Create(this.BaseUrl + searchStatement);
-            request.UseDefaultCredentials = this.useDefaultCredentials;
-            request.CookieContainer = CookieContainer;
+            var request = this.CreateRequestForUrl(this.BaseUrl + searchStatement);
 
             this.ConnectionStatus = PelnemexConnectionStatus.Connected;
-
-            this.AddWebApiCredentials(request);
 
             return this.Request(request);
         }
