@@ -1,6 +1,5 @@
 using System.Text;
 using System.Xml.Serialization;
-using Pelnemex.Data.Annotations;
 
 namespace Pelnemex.Data
 {

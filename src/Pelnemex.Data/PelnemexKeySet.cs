@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Xml;
-using Pelnemex.Data.Annotations;
 using Pelnemex.Data.Exceptions;
 
 namespace Pelnemex.Data

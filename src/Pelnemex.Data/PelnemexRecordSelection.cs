@@ -1,5 +1,3 @@
-using Pelnemex.Data.Annotations;
-
 namespace Pelnemex.Data
 {
     /// <summary>

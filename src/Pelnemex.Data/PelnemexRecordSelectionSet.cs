@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Pelnemex.Data.Annotations;
 
 namespace Pelnemex.Data
 {
