@@ -11,7 +11,7 @@ using Pelnemex.Data.Exceptions;
 namespace Pelnemex.Data
 {
 	/// <summary>
-	/// An pelnemex connection enables you to connect to an pelnemex database with the use of the CGI and emuwebaccess technology. 
+	/// A Pelnemex connection enables you to connect to a Pelnemex database with the use of the CGI and Web API technology. 
 	/// Use one of the class constructors to make a connection.
 	/// </summary>
 	public class PelnemexConnection : IPelnemexConnection
@@ -244,7 +244,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-		/// Writes an PelnemexRecord to the database (Creates a new record).
+		/// Writes a PelnemexRecord to the database (Creates a new record).
 		/// </summary>
 		/// <param name="pelnemexRecord">The <see cref="PelnemexRecord" />.</param>
 		public XmlDocument Write(PelnemexRecord pelnemexRecord)
@@ -253,7 +253,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-		/// Writes an PelnemexRecord to the database (Creates a new record).
+		/// Writes a PelnemexRecord to the database (Creates a new record).
 		/// </summary>
 		/// <param name="pelnemexRecord">The PelnemexRecord.</param>
 		/// <param name="xmlType">The xml type.</param>
@@ -268,7 +268,7 @@ namespace Pelnemex.Data
         }
 
 		/// <summary>
-		/// Writes an PelnemexPointerFile to the database (Creates a new pointer file).
+		/// Writes a PelnemexPointerFile to the database (Creates a new pointer file).
 		/// </summary>
 		/// <param name="pointerFile">The PelnemexPointerFile.</param>
 		public XmlDocument Write(PelnemexPointerFile pointerFile)
@@ -277,7 +277,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-        /// Writes an PelnemexPointerFile to the database (Creates a new pointer file).
+        /// Writes a PelnemexPointerFile to the database (Creates a new pointer file).
         /// </summary>
         /// <param name="pointerFile">The <see cref="PelnemexPointerFile"/>.</param>
         /// <param name="xmlType">Type of the XML.</param>
@@ -379,7 +379,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-		/// Writes an PelnemexXml to the database (Creates a new record).
+		/// Writes a PelnemexXml to the database (Creates a new record).
 		/// </summary>
 		/// <param name="pelnemexXml">The PelnemexXml.</param>
 		public XmlDocument Write(PelnemexXml pelnemexXml)
@@ -388,7 +388,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-		/// Writes an PelnemexXml to the database (Creates a new record).
+		/// Writes a PelnemexXml to the database (Creates a new record).
 		/// </summary>
 		/// <param name="pelnemexXml">The PelnemexXml.</param>
 		/// <param name="xmlType">The xml type.</param>

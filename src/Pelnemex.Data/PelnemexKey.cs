@@ -37,7 +37,7 @@ namespace Pelnemex.Data
 
         /// <summary>
         /// Gets the narrower terms of the key.
-        /// Narrower terms are xml elements with the name 'narrower'.
+        /// Narrower terms are xml elements with the name 'NT'.
         /// </summary>
         public List<PelnemexKey> NarrowerTerms
         {
@@ -46,7 +46,7 @@ namespace Pelnemex.Data
 
         /// <summary>
         /// Gets the term of the broader key.
-        /// Broader terms are xml elements with the name 'broader'.
+        /// Broader terms are xml elements with the name 'BT'.
         /// </summary>
         public string BroaderTerm
         {

@@ -7,7 +7,7 @@ using Pelnemex.Data.Exceptions;
 namespace Pelnemex.Data
 {
 	/// <summary>
-	/// An PelnemexKeySet contains PelnemexKey instances.
+	/// A PelnemexKeySet contains PelnemexKey instances.
 	/// </summary>
 	public class PelnemexKeySet : PelnemexXml, IEnumerable<PelnemexKey>, IEnumerator<PelnemexKey>
 	{
@@ -141,9 +141,9 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-		/// Gets a value indicating whether otherpage of the index is possible.
+		/// Gets a value indicating whether the next page of the index is possible.
 		/// </summary>
-		/// <value><c>true</c> if nextpage; otherwise, <c>false</c>.</value>
+		/// <value><c>true</c> if there is a next page; otherwise, <c>false</c>.</value>
 		public bool NextPagePossible
         {
             get
@@ -162,7 +162,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-		/// Displays the otherpage of the index.
+		/// Displays the next page of the index.
 		/// </summary>
 		public void NextPage()
         {
@@ -175,9 +175,9 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-        /// Gets a value indicating whether previouspage of the index is possible.
+        /// Gets a value indicating whether the previous page of the index is possible.
         /// </summary>
-        /// <value><c>true</c> if previouspage; otherwise, <c>false</c>.</value>
+        /// <value><c>true</c> if there is a previous page; otherwise, <c>false</c>.</value>
         public bool PreviousPagePossible
         {
             get
@@ -196,7 +196,7 @@ namespace Pelnemex.Data
         }
 
         /// <summary>
-        /// Displays the previouspage of the index.
+        /// Displays the previous page of the index.
         /// </summary>
         public void PreviousPage()
         {

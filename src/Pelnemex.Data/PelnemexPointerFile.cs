@@ -67,7 +67,7 @@ namespace Pelnemex.Data
 
 		public int[] HitList
 		{
-			get { return GetHistList(); }
+			get { return GetHitList(); }
 			set { SetHitList( value ); }
 		}
 
@@ -79,7 +79,7 @@ namespace Pelnemex.Data
 			}
 		}
 
-		private int[] GetHistList()
+		private int[] GetHitList()
 		{
 			XmlNodeList xmlNodeList = RecordElement.SelectNodes( HitElementName );
 			var returnList = new int[xmlNodeList.Count];

@@ -6,7 +6,7 @@ using Pelnemex.Data.Exceptions;
 namespace Pelnemex.Data
 {
 	/// <summary>
-	/// An PelnemexRecord represents a record in the Pelnemex database. Records can be added, changed, write or deleted from the database.
+	/// A PelnemexRecord represents a record in the Pelnemex database. Records can be added, changed, write or deleted from the database.
 	/// </summary>
 	public class PelnemexRecord : PelnemexXml, IDisposable
     {

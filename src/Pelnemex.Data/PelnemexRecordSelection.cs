@@ -1,7 +1,7 @@
 namespace Pelnemex.Data
 {
     /// <summary>
-    /// An PelnemexRecordSelection instance containts the database name and an PelnemexRecord instance that is part of a collection of marked records.
+    /// A PelnemexRecordSelection instance contains the database name and a PelnemexRecord instance that is part of a collection of marked records.
     /// </summary>
     /// <seealso cref="CollectionMark" />
     public class PelnemexRecordSelection

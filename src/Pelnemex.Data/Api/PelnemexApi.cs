@@ -211,9 +211,9 @@ namespace Pelnemex.Data.Api
             return ListPointerFiles(database, userList, limit, 1);
         }
 
-        public XmlDocument ListPointerFiles(string database, string userList, int limit, int startForm)
+        public XmlDocument ListPointerFiles(string database, string userList, int limit, int startFrom)
         {
-            return ListPointerFiles(database, userList, (int?)limit, (int?)startForm, null, null);
+            return ListPointerFiles(database, userList, limit, startFrom, null, null);
         }
 
         public XmlDocument ListPointerFiles(string database, string userList, int? limit, int? startFrom, string sort, string sequence)

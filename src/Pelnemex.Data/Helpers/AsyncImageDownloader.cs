@@ -10,7 +10,7 @@ namespace Pelnemex.Data.Helpers
         {
         }
 
-        public AsyncImageDownloader(IWebClientFactory webClient) : base(webClient)
+        public AsyncImageDownloader(IWebClientFactory webClientFactory) : base(webClientFactory)
         {
         }
 

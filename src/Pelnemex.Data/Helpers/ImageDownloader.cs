@@ -10,7 +10,7 @@ namespace Pelnemex.Data.Helpers
         {
         }
 
-        public ImageDownloader(IWebClientFactory webClient) : base(webClient)
+        public ImageDownloader(IWebClientFactory webClientFactory) : base(webClientFactory)
         {
         }
 

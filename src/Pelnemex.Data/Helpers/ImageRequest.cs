@@ -33,12 +33,12 @@ namespace Pelnemex.Data.Helpers
         {
         }
 
-        public ImageRequest(string imageServerBaseUrl, string server, string imageId, int width, int height, ScaleMode? type = null, string canvasColor = null, string imageType = null)
+        public ImageRequest(string imageServerBaseUrl, string server, string imageId, int width, int height, ScaleMode? scale = null, string canvasColor = null, string imageType = null)
         {
             Id = imageId;
             Width = width;
             Height = height;
-            Scale = type;
+            Scale = scale;
             CanvasColor = canvasColor;
             ImageType = imageType;
             var uri = GetUri(imageServerBaseUrl, server, imageId, width, height);
