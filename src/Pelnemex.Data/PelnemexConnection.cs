@@ -224,9 +224,7 @@ namespace Pelnemex.Data
         /// <returns></returns>
         public XmlDocument ValidateAccess(string email, string password)
         {
-            var xmlDocument = this.SendRequest(@"command=validateaccess&email=" + HttpUtility.UrlEncode(email) + "&password=" + HttpUtility.UrlEncode(password));
-
-            return xmlDocument;
+            return this.SendRequest(@"command=validateaccess&email=" + HttpUtility.UrlEncode(email) + "&password=" + HttpUtility.UrlEncode(password));
         }
 
         /// <summary>
@@ -463,10 +461,8 @@ namespace Pelnemex.Data
 		/// <param name="commands">The command.</param>
 		public HttpWebRequest CreateRequest(string commands)
         {
-            HttpWebRequest webRequest = null;
-            
-            webRequest = WebRequest.Create(this.BaseUrl + "?" + commands) as HttpWebRequest;
-            
+            var webRequest = WebRequest.Create(this.BaseUrl + "?" + commands) as HttpWebRequest;
+
             webRequest.UseDefaultCredentials = this.useDefaultCredentials;
             webRequest.CookieContainer = CookieContainer;
             this.AddWebApiCredentials(webRequest);
@@ -479,9 +475,7 @@ namespace Pelnemex.Data
         /// <param name="url">The URL.</param>
         public HttpWebRequest CreateRequestForUrl(string url)
         {
-            HttpWebRequest webRequest = null;
-
-            webRequest = WebRequest.Create(url??"") as HttpWebRequest;
+            var webRequest = WebRequest.Create(url??"") as HttpWebRequest;
 
             webRequest.UseDefaultCredentials = this.useDefaultCredentials;
             webRequest.CookieContainer = CookieContainer;
@@ -586,7 +580,7 @@ namespace Pelnemex.Data
                 }
                 else
                 {
-                    bytes = Encoding.GetEncoding(Encoding.UTF8.CodePage).GetBytes(data);
+                    bytes = Encoding.UTF8.GetBytes(data);
                 }
 
                 httpRequest.Method = "POST";

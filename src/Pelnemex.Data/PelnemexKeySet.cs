@@ -157,7 +157,7 @@ namespace Pelnemex.Data
                     return false;
                 }
 
-                return Convert.ToInt32(node.InnerText) == 0 ? false : true;
+                return Convert.ToInt32(node.InnerText) != 0;
             }
         }
 
@@ -191,7 +191,7 @@ namespace Pelnemex.Data
                     return false;
                 }
 
-                return Convert.ToInt32(node.InnerText) == 0 ? false : true;
+                return Convert.ToInt32(node.InnerText) != 0;
             }
         }
 

@@ -80,7 +80,7 @@ namespace Pelnemex.Data
 
                 var prirefAttribute = RecordElement.Attributes[PrirefAttributeName];
 
-                var xmlElement = (XmlElement) RecordElement[PrirefAttributeName];
+                var xmlElement = RecordElement[PrirefAttributeName];
 
                 if(prirefAttribute != null)
                 {

@@ -21,7 +21,7 @@ namespace Pelnemex.Data
         public PelnemexRecordSet( PelnemexConnection connection, string database )
 			: base( connection, database )
 		{
-            XmlType = Pelnemex.Data.XmlType.Unstructured;
+            XmlType = XmlType.Unstructured;
 		}
 
         public PelnemexRecordSet(XmlDocument xmlDocument)

@@ -315,8 +315,7 @@ namespace Pelnemex.Data
                     if (fieldElement.InnerText == value) return;
                     fieldElement.InnerText = value;
                     isModified = true;
-                    if (isModified)
-                        Modified?.Invoke(this, new EventArgs());
+                    Modified?.Invoke(this, new EventArgs());
                 }
             }
         }

@@ -251,9 +251,7 @@ namespace Pelnemex.Data.Api
                 }
             }
 
-            var commandsString = commands.ToString();
-
-            return pelnemexConnection.SendRequest(commandsString);
+            return pelnemexConnection.SendRequest(commands.ToString());
         }
 
         public XmlDocument SearchPointerFiles(string database, string statement)
@@ -304,7 +302,7 @@ namespace Pelnemex.Data.Api
 
         public void DeleteRecord(string database, int priref)
         {
-            var xmlDocument = pelnemexConnection.SendRequest("command=deleterecord&database=" + database + "&priref=" + priref);
+            pelnemexConnection.SendRequest("command=deleterecord&database=" + database + "&priref=" + priref);
         }
 
         public XmlDocument LockRecord(string database, int priref)

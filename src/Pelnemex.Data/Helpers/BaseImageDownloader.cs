@@ -35,8 +35,7 @@ namespace Pelnemex.Data.Helpers
             webClient.CachePolicy = new System.Net.Cache.RequestCachePolicy();
             webClient.DownloadDataCompleted += (o, e) =>
             {
-                DownloadDataEventArgs downloadEvent = CreateDownloadDataEventArgs(imageRequest, e);
-                OnDownloadComplete(webClient, downloadEvent);
+                OnDownloadComplete(webClient, CreateDownloadDataEventArgs(imageRequest, e));
             };
             if (BeforeDownload != null) BeforeDownload(imageRequest);
             imageRequest.IsLoading = true;
@@ -55,8 +54,7 @@ namespace Pelnemex.Data.Helpers
                     result = e.Result;
                 }
             }
-            var downloadEvent = new DownloadDataEventArgs(result, error, imageRequest);
-            return downloadEvent;
+            return new DownloadDataEventArgs(result, error, imageRequest);
         }
 
         protected void OnDownloadComplete(object sender, DownloadDataEventArgs e)
