@@ -80,10 +80,10 @@ namespace Pelnemex.Data
 
         public bool Remove(string value)
         {
-            var checkValue = pelnemexRecord.RepFind(fieldName, value);
-            if (checkValue > 0)
+            var occurrence = pelnemexRecord.RepFind(fieldName, value);
+            if (occurrence > 0)
             {
-                pelnemexRecord[fieldName, checkValue, ""] = null;
+                pelnemexRecord[fieldName, occurrence, ""] = null;
                 return true;
             }
             return false;

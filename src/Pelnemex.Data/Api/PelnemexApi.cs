@@ -50,15 +50,15 @@ namespace Pelnemex.Data.Api
 
         public XmlDocument RetrieveRecords(string database, string field, string value, string sort, string startfrom)
         {
-            string startposfrom = string.IsNullOrEmpty(startfrom) ? string.Empty : "&startfrom= " + startfrom;
-            string sortFrom = string.IsNullOrEmpty(sort) ? string.Empty : " sort " + sort;
-            return pelnemexConnection.SendRequest("database=" + database + "&search=" + field + "=" + value + sortFrom + startposfrom);
+            string startFromOption = string.IsNullOrEmpty(startfrom) ? string.Empty : "&startfrom= " + startfrom;
+            string sortOption = string.IsNullOrEmpty(sort) ? string.Empty : " sort " + sort;
+            return pelnemexConnection.SendRequest("database=" + database + "&search=" + field + "=" + value + sortOption + startFromOption);
         }
 
         public XmlDocument GetRecordsByPrirefList(IEnumerable<string> prirefs, string database)
         {
-            var priref = string.Join(",", prirefs);
-            return pelnemexConnection.GetRecordsByPrirefList(priref, database);
+            var joinedPrirefs = string.Join(",", prirefs);
+            return pelnemexConnection.GetRecordsByPrirefList(joinedPrirefs, database);
         }
 
         public XmlDocument GetSelections(string database)
