@@ -334,7 +334,8 @@ namespace Pelnemex.Data
                 return fieldElement;
             }
 
-            // create non-existing field and return it
+            // create the occurrences before it, then the non-existing field, and return it
+            if (occ > 1) AddRepeats(fieldName, occ - 1, language);
             fieldElement = CreateElement(fieldName);
 
             if (!string.IsNullOrEmpty(language))

@@ -91,8 +91,7 @@ namespace Pelnemex.Data
 
         public IEnumerator<string> GetEnumerator()
         {
-            Reset();
-            return this;
+            return new RepeatedField(fieldName, pelnemexRecord);
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -34,7 +34,9 @@ namespace Pelnemex.Data.Tests
             record.RepIns("title", 3, "nl", "Nacht");
             Assert.Equal("Dawn (en)", record["title", 1, "en"]);
             Assert.Equal("Night (en)", record["title", 2, "en"]);
-            Assert.Equal("Nacht", record["title", 1, "nl"]);
+            Assert.Equal(("", "Nacht"), (record["title", 1, "nl"], record["title", 3, "nl"]));
+            record["date", 2] = "1642";
+            Assert.Equal(new[] { "", "1642" }, record.GetRepeats("date"));
 
             Assert.Equal(3, record.RepFind("title", "day", true));
             Assert.Equal(0, record.RepFind("title", "day"));
@@ -54,6 +56,7 @@ namespace Pelnemex.Data.Tests
             creators.Insert(1, "Hals");
             Assert.Equal(new[] { "Hals", "Rembrandt", "Vermeer" }, creators.ToArray());
             Assert.Equal(3, creators.Count);
+            Assert.Equal(6, creators.SelectMany(outer => creators.Where(inner => inner != outer)).Count());
             Assert.Equal(2, creators.IndexOf("Rembrandt"));
             Assert.Equal(3, creators.IndexOf("vermeer", true));
             var before = creators.Contains("Hals");
