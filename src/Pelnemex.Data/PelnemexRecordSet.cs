@@ -457,8 +457,16 @@ namespace Pelnemex.Data
         /// <returns></returns>
         public int GetCount(string searchStatement)
         {
+            var xmlType = XmlType;
             XmlType = XmlType.Diagnostic;
-            Search(searchStatement);
+            try
+            {
+                Search(searchStatement);
+            }
+            finally
+            {
+                XmlType = xmlType;
+            }
             return Hits;
         }
         #endregion

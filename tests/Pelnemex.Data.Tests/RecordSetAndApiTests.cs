@@ -54,6 +54,8 @@ namespace Pelnemex.Data.Tests
             Assert.Null(set.GetRecord(-1));
 
             Assert.Equal(12, set.GetCount("kind=even"));
+            set.Search("kind=even");
+            Assert.Equal("Title 24", set[1]["title"]);
             set.SearchDiagnostic("kind=odd");
             Assert.Equal(13, set.Hits);
             Assert.Null(set.SelectSingleNode("//record"));
