@@ -175,7 +175,10 @@ namespace Pelnemex.Data
 
             var xmlDocument = this.Request(httpRequest);
 
-            this.ConnectionStatus = PelnemexConnectionStatus.Connected;
+            if (xmlDocument.SelectSingleNode("//diagnostic/error") == null)
+            {
+                this.ConnectionStatus = PelnemexConnectionStatus.Connected;
+            }
 
             return xmlDocument;
         }
@@ -195,8 +198,12 @@ namespace Pelnemex.Data
             url += @"&command=login";
 
             var request = (HttpWebRequest) WebRequest.Create(this.BaseUrl);
-            this.ConnectionStatus = PelnemexConnectionStatus.Connected;
-            return this.Request(request, url, "application/x-www-form-urlencoded");
+            var xmlDocument = this.Request(request, url, "application/x-www-form-urlencoded");
+            if (xmlDocument.SelectSingleNode("//diagnostic/error") == null)
+            {
+                this.ConnectionStatus = PelnemexConnectionStatus.Connected;
+            }
+            return xmlDocument;
         }
 
         /// <summary>
@@ -211,9 +218,11 @@ namespace Pelnemex.Data
 
             var request = this.CreateRequestForUrl(this.BaseUrl + searchStatement);
 
+            var xmlDocument = this.Request(request);
+
             this.ConnectionStatus = PelnemexConnectionStatus.Connected;
 
-            return this.Request(request);
+            return xmlDocument;
         }
 
         /// <summary>

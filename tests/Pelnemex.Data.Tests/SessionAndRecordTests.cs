@@ -23,6 +23,11 @@ namespace Pelnemex.Data.Tests
             var connection = server.Connect();
             var api = new PelnemexApi(connection);
             Assert.Equal(PelnemexConnectionStatus.Disconnected, connection.ConnectionStatus);
+            Assert.Equal("Invalid username or password", Message(connection.Login("admin", "wrong", null)));
+            Assert.Equal("Invalid username or password", Message(api.Login("admin")));
+            var unreachable = new PelnemexConnection("http://127.0.0.1:1/wwwopac.ashx", null, false);
+            Assert.Throws<PelnemexDataException>(() => unreachable.Login("admin", "secret", null));
+            Assert.Equal((PelnemexConnectionStatus.Disconnected, PelnemexConnectionStatus.Disconnected), (api.ConnectionStatus, unreachable.ConnectionStatus));
             Assert.Equal(string.Empty, Message(connection.Login("admin", "secret", null)));
             Assert.Equal(PelnemexConnectionStatus.Connected, api.ConnectionStatus);
             Assert.Equal("Invalid username or password", Message(connection.Login("admin", "wrong", "museum")));
