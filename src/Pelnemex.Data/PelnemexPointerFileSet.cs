@@ -19,7 +19,7 @@ namespace Pelnemex.Data
 		{
 			this.owner = owner;
 			InnerXml = connection.SendRequest( "command=listpointerfiles&database=" +
-				HttpUtility.HtmlEncode( database ) +
+				HttpUtility.UrlEncode( database, connection.UrlEncoding ) +
 				"&startfrom=" + startFrom +
 				"&limit=" + Limit +
 				"&users=" + HttpUtility.UrlEncode( owner, connection.UrlEncoding ) ).OuterXml;
@@ -50,7 +50,7 @@ namespace Pelnemex.Data
 			}
 
 			InnerXml = connection.SendRequest( "command=searchpointerfiles&database=" +
-				HttpUtility.HtmlEncode( database ) +
+				HttpUtility.UrlEncode( database, connection.UrlEncoding ) +
 				"&startfrom=" + startFrom +
 				"&limit=" + Limit +
 				"&statement=" + HttpUtility.UrlEncode(searchStatement, connection.UrlEncoding)).OuterXml;
@@ -97,7 +97,7 @@ namespace Pelnemex.Data
 		public int GetCount( string owner )
 		{
 			InnerXml = connection.SendRequest( "command=listpointerfiles&database=" +
-				HttpUtility.HtmlEncode( database ) +
+				HttpUtility.UrlEncode( database, connection.UrlEncoding ) +
 				"&users=" + HttpUtility.UrlEncode( owner, connection.UrlEncoding ) +
 				"&xmltype=" + XmlType.Diagnostic ).OuterXml;
 			if( !string.IsNullOrEmpty( Message ) )

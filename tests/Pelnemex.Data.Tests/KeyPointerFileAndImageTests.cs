@@ -110,12 +110,12 @@ namespace Pelnemex.Data.Tests
 
             foreach (var (title, owner) in new[] { ("first", "pf-x"), ("other", "pf-y"), ("second", "pf-x") })
             {
-                new PelnemexPointerFile(connection, "pf-pages") { Title = title, Owner = owner }.Insert();
+                new PelnemexPointerFile(connection, "O'Keeffe's pages") { Title = title, Owner = owner }.Insert();
             }
 
-            var paged = new PelnemexPointerFileSet(connection, "pf-pages") { Limit = 1 };
+            var paged = new PelnemexPointerFileSet(connection, "O'Keeffe's pages") { Limit = 1 };
             paged.List("pf-x");
-            Assert.Equal((2, "second"), (paged.Hits, paged[2].Title));
+            Assert.Equal((2, "second", 2), (paged.Hits, paged[2].Title, paged.GetCount("pf-x")));
         }
 
         [Fact]
